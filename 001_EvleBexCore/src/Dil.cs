@@ -103,9 +103,9 @@ public static class Dil
         }
         var parcalar = new List<(string Kod, double Q, int Sira)>();
         int sira = 0;
-        foreach (string parca in baslik.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
+        foreach (string parca in baslik.Split(',').Select(p => p.Trim()).Where(p => p.Length > 0))
         {
-            string[] dilVeQ = parca.Split(';', StringSplitOptions.TrimEntries);
+            string[] dilVeQ = parca.Split(';').Select(p => p.Trim()).ToArray();
             string dil = dilVeQ[0];
             // A part starting with ';' has an empty tag and is skipped.
             if (dil.Length == 0)

@@ -20,6 +20,22 @@ public sealed class Gunluk
         catch (IOException) { }
     }
 
+    /// <summary>Zaman damgali bir satir ekler; ekranaDa ise konsola da yazar.</summary>
+    public void Yaz(string metin)
+    {
+        var satir = $"{DateTimeOffset.Now:yyyy-MM-dd HH:mm:ss} {metin}";
+        lock (_kilit)
+        {
+            try
+            {
+                Budama();
+                File.AppendAllText(_yol, satir + Environment.NewLine);
+            }
+            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { }
+            if (_ekranaDa) Console.WriteLine(satir);
+        }
+    }
+
     /// <summary>Gunluk kilitliyken geldigi icin cagiran kilitte olmak zorunda.</summary>
     private void Budama()
     {

@@ -297,7 +297,7 @@ public sealed class AyarSekmesi : UserControl
             // Commas and semicolons both split; blank pieces are dropped, so an empty box yields
             // an empty list, which the label treats as every day.
             ayarlar.YenidenBaslatGunler = _rebootGunler.Text
-                .Split([',', ';'], StringSplitOptions.TrimEntries | StringSplitOptions.RemoveEmptyEntries);
+                .Split([',', ';']).Select(p => p.Trim()).Where(p => p.Length > 0).ToArray();
             ayarlar.YenidenBaslatUyariDakika = (int)_rebootUyari.Value;
             ayarlar.OturumVarsaBaslat = _oturumVarsaBaslat.Checked;
             ayarlar.OturumKaydi = _oturumKaydi.Checked;

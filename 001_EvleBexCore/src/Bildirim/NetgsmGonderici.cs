@@ -1,6 +1,7 @@
 using System.Text;
 using EvleBex.Core.Ayar;
 using EvleBex.Core.Depo;
+using EvleBex.Core.Dogrulama;
 using EvleBex.Core.Lisans;
 
 namespace EvleBex.Core.Bildirim;
@@ -30,6 +31,42 @@ public sealed partial class NetgsmGonderici : IKodGonderici
     /// </summary>
     public bool Destekler(Yontem yontem) =>
         yontem == Yontem.Sms && _bilgiAl() is { Kullanilabilir: true };
+
+    /// <summary>
+    /// NetGSM'in GET arayuzuyle gonderir; "00 ..." cevabi gonderildi demektir, diger kodlar
+    /// <see cref="HataMesaji"/> ile anlatilir.
+    /// </summary>
+    public async Task<GonderimSonuc> GonderAsync(Kullanici kullanici, string kod,
+        CancellationToken iptal = default)
+    {
+        var bilgi = _bilgiAl();
+        if (bilgi is null || !bilgi.Kullanilabilir)
+            return GonderimSonuc.Olmadi("SMS hesabi yapilandirilmamis (ayarlar.json > sms).");
+        var numara = NumaraDuzelt(kullanici.Telefon);
+        if (numara is null)
+            return GonderimSonuc.Olmadi("Kullanicinin gecerli bir cep telefonu numarasi yok.");
+
+        var mesaj = $"{_ayar.Yayinci} giris kodunuz: {kod} (5 dakika gecerli)";
+        var adres = Adres +
+            "?usercode=" + Uri.EscapeDataString(bilgi.Kullanici!) +
+            "&password=" + Uri.EscapeDataString(bilgi.Parola!) +
+            "&gsmno=" + numara +
+            "&message=" + Uri.EscapeDataString(mesaj) +
+            "&msgheader=" + Uri.EscapeDataString(bilgi.Baslik!);
+        try
+        {
+            using var cevap = await _http.GetAsync(adres, iptal).ConfigureAwait(false);
+            var metin = (await cevap.Content.ReadAsStringAsync().ConfigureAwait(false)).Trim();
+            var durum = metin.Split(' ')[0];
+            return durum == "00"
+                ? GonderimSonuc.Oldu(GeciciKod.TelefonGizle(numara))
+                : GonderimSonuc.Olmadi(HataMesaji(durum));
+        }
+        catch (Exception ex) when (ex is HttpRequestException or OperationCanceledException)
+        {
+            return GonderimSonuc.Olmadi($"SMS gonderilemedi: {ex.Message}");
+        }
+    }
 
     /// <summary>"5xx xxx xx xx" / "5xxxxxxxxx" → 10 haneli yerel numara (5......).</summary>
     public static string? NumaraDuzelt(string? telefon)

@@ -38,7 +38,7 @@ public static class Posta
                 Body = govde,
                 IsBodyHtml = false,
             };
-            foreach (var ad in alici.Split(new[] { ',', ';' }, StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
+            foreach (var ad in alici.Split(new[] { ',', ';' }).Select(p => p.Trim()).Where(p => p.Length > 0))
                 ileti.To.Add(ad);
 
             await istemci.SendMailAsync(ileti, iptal).ConfigureAwait(false);

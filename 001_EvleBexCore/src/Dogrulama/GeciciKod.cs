@@ -39,9 +39,9 @@ public static partial class GeciciKod
     /// <param name="telefon">Gosterilecek telefon numarasi.</param>
     public static string TelefonGizle(string telefon)
     {
-        // Sadelestir is called unqualified here, so its rules for stripping characters decide
-        // which characters are counted and masked.
-        string saf = Sadelestir(telefon);
+        // YedekKodlar.Sadelestir's rules for stripping characters decide which characters are
+        // counted and masked.
+        string saf = YedekKodlar.Sadelestir(telefon);
         if (saf.Length < 4) return "***"; // Cok kisa, maskleme anlamsiz
         // A 10-digit number gives six asterisks followed by the last four digits.
         return new string('*', saf.Length - 4) + saf[^4..];

@@ -11,6 +11,9 @@ public sealed partial record EngelSatiri(
     string Kullanicilar
 )
 {
+    /// <summary>Engel kaydi acik; suresi gecmis bir engel acilana kadar engelli sayilir.</summary>
+    public bool Engelli => Engellendi != null;
+
     /// <summary>
     /// Permanent means blocked with no end time; a block with an end time expires.
     /// </summary>

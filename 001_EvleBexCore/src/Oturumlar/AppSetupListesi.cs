@@ -27,7 +27,7 @@ public static class AppSetupListesi
         // Trimming and dropping empty entries drops stray commas and spaces, so the rewritten
         // value can differ from the old one even when no entry is removed.
         var girdiler = (simdiki ?? "")
-            .Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
+            .Split(',').Select(p => p.Trim()).Where(p => p.Length > 0)
             .Where(girdi => !Bizimki(girdi))
             .ToList();
         // An empty path removes the gate from the list without adding a new one.

@@ -94,7 +94,7 @@ public sealed class OturumBekcisi
             // Only active sessions get a message box. Add returning false limits each approach to
             // one warning.
             if (uyariSuresi > TimeSpan.Zero
-                && oturum.Durum == OturumDurumu.Etkin
+                && oturum.Durum == OturumDurumu.Aktif
                 && gecen >= uyariBaslar
                 && _uyarilan.Add(oturum.Kimlik))
             {

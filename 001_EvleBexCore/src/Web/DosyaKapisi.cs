@@ -170,6 +170,32 @@ public sealed partial class DosyaKapisi
         get { lock (_kilit) return _izler.Count; }
     }
 
+    /// <summary>
+    /// Izin klasorlerinde, iz acildiktan sonra yazilmis, Uygun olan ve su anki yazma zamaniyla
+    /// henuz gonderilmemis en eski dosya.
+    /// </summary>
+    private FileInfo Bul(Iz iz, DateTimeOffset an)
+    {
+        var adaylar = new List<FileInfo>();
+        foreach (var klasor in iz.Klasorler)
+        {
+            try
+            {
+                if (!Directory.Exists(klasor))
+                    continue;
+                adaylar.AddRange(new DirectoryInfo(klasor).EnumerateFiles("*", Tarama).Take(AzamiDosya)
+                    .Where(d => d.LastWriteTimeUtc > iz.Baslangic && Uygun(d, an)));
+            }
+            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { }
+        }
+
+        lock (_kilit)
+            return adaylar
+                .Where(d => !iz.Gonderilen.TryGetValue(d.FullName, out var gonderildi) || gonderildi < d.LastWriteTimeUtc)
+                .OrderBy(d => d.LastWriteTimeUtc)
+                .FirstOrDefault();
+    }
+
     private static bool Uygun(FileInfo dosya, DateTimeOffset an)
     {
         // Office lock files (~$), dot files, skipped extensions, hidden, system and empty files

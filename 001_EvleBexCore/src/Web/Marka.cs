@@ -30,6 +30,35 @@ public static partial class Marka
 
     public static string? Logo(Ayarlar ayar) => Logo(ayar.WebLogo);
 
+    /// <summary>
+    /// Logo dosyası data: adresi olarak; yol ve yazma zamanı değişmedikçe önbellekten. Dosya
+    /// yoksa ya da <see cref="Sorun"/> bir sorun bulursa null.
+    /// </summary>
+    public static string? Logo(string? yol)
+    {
+        var ham = (yol ?? "").Trim();
+        if (ham.Length == 0 || Sorun(ham) != null)
+            return null;
+        try
+        {
+            var dosya = new FileInfo(ham);
+            lock (Kilit)
+            {
+                if (_veri != null && _yol == dosya.FullName && _yazma == dosya.LastWriteTimeUtc)
+                    return _veri;
+                var veri = $"data:{Turler[dosya.Extension]};base64,{Convert.ToBase64String(File.ReadAllBytes(dosya.FullName))}";
+                _yol = dosya.FullName;
+                _yazma = dosya.LastWriteTimeUtc;
+                _veri = veri;
+                return veri;
+            }
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+        {
+            return null;
+        }
+    }
+
     /// <summary>Ayar ekranındaki denetim: dosya var mı, tür ve boyut uygun mu.</summary>
     public static string? Sorun(string? yol)
     {

@@ -78,7 +78,7 @@ public static class PortalDuvari
         {
             return "any";
         }
-        var parcalar = ham.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
+        var parcalar = ham.Split(',').Select(p => p.Trim()).Where(p => p.Length > 0).ToArray();
         return parcalar.Length == 0 ? VarsayilanKapsam : string.Join(",", parcalar);
     }
 }
