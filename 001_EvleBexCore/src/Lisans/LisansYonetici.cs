@@ -2,8 +2,6 @@ using System.Net.Http.Json;
 using System.Text.Json;
 using EvleBex.Core.Ayar;
 using EvleBex.Core.Depo;
-using EvleBex.Core.Guvenlik;
-using EvleBex.Core.Loglama;
 
 namespace EvleBex.Core.Lisans;
 
