@@ -14,19 +14,23 @@ namespace EvleBex.Servis;
 
 /// <summary>
 /// Dogrulama servisi: boru dinleyicisi, lisans dogrulamasi, guncelleme, oturum bakimi,
-/// kapi tetikleyici ve saldiri korumasi dongulerini birlikte calistirir; biri bitince servis durur.
+/// kapi tetikleyici ve saldiri korumasi dongulerini birlikte calistirir; biri bitince digerleri
+/// surer, yalniz uygulanan guncelleme servisi durdurur.
 /// </summary>
 internal sealed class DogrulamaServisi : BackgroundService
 {
     private readonly Ayarlar _ayar;
     private readonly Gunluk _gunluk;
     private readonly string _ayarYolu;
+    private readonly IHostApplicationLifetime? _omur;
+    private bool _guncellendi;
 
-    public DogrulamaServisi(Ayarlar ayar, Gunluk gunluk, string? ayarYolu = null)
+    public DogrulamaServisi(Ayarlar ayar, Gunluk gunluk, string? ayarYolu = null, IHostApplicationLifetime? omur = null)
     {
         _ayar = ayar;
         _gunluk = gunluk;
         _ayarYolu = ayarYolu ?? Ayarlar.VarsayilanYol;
+        _omur = omur;
     }
 
     protected override async Task ExecuteAsync(CancellationToken durdur)
@@ -45,17 +49,21 @@ internal sealed class DogrulamaServisi : BackgroundService
         // This runs after all six tasks have started, so leftover rules are removed while the
         // loops are already running; a failure here is only logged and does not stop startup.
         PortalArtiklariniTemizle();          // onceki calismalardan kalan portal kurallari
-        // WhenAny completes as soon as any one loop ends, whether by cancellation, an early return
-        // or a fault; the host then treats ExecuteAsync as finished, so one loop stopping stops
-        // the whole service. A loop that ends early (missing gate program, update mode off)
-        // therefore ends every other loop too.
-        Task biten = await Task.WhenAny(gorevler.Select(i => i.Item2)).ConfigureAwait(false);
-        // When no stop was requested, the finished task is looked up by reference in the array to
-        // name which loop ended the service.
-        var nedeni = durdur.IsCancellationRequested
-            ? "durdurma istendi"
-            : gorevler.First(i => i.Item2 == biten).Item1 + " dongusu bitti";
+        // A loop that ends early (missing gate program, update mode off, a fault) is logged and
+        // the others go on; only a stop request or an applied update stops the service.
+        var kalan = gorevler.ToList();
+        while (kalan.Count > 0 && !durdur.IsCancellationRequested && !_guncellendi)
+        {
+            Task biten = await Task.WhenAny(kalan.Select(i => i.Item2)).ConfigureAwait(false);
+            var ad = kalan.First(i => i.Item2 == biten).Item1;
+            kalan.RemoveAll(i => i.Item2 == biten);
+            if (!durdur.IsCancellationRequested && !_guncellendi)
+                _gunluk.Yaz($"{ad} dongusu bitti" + (biten.Exception is { } h ? $": {h.InnerException?.Message}" : "") + "; diger donguler suruyor.");
+        }
+        var nedeni = durdur.IsCancellationRequested ? "durdurma istendi"
+            : _guncellendi ? "guncelleme uygulaniyor" : "butun donguler bitti";
         _gunluk.Yaz($"--- servis duruyor ({nedeni})");
+        if (_guncellendi) _omur?.StopApplication();
     }
 
     /// <summary>Onceki calismalardan kalan portal kurallarini kaldirir; basarisizlik gunluge yazilir.</summary>
@@ -248,7 +256,7 @@ internal sealed class DogrulamaServisi : BackgroundService
         var ayar = _ayar;
         var izleyici = new AyarIzleyici(_ayarYolu, _gunluk.Yaz);
         var kalkan = new SaldiriKalkani(ayar, depo, _gunluk.Yaz, null, null,
-            () => sunucu.LisansKarari().Eylem == GirisEylem.Gecirir);
+            () => sunucu.LisansKarari().Eylem == GirisEylem.Sor);
         try { kalkan.Baslarken(DateTimeOffset.Now); }
         catch (Exception hata) { _gunluk.Yaz($"Saldiri korumasi baslatilamadi: {hata.GetType().Name}: {hata.Message}"); return; }
         var bakimTarihi = DateTime.MinValue;
@@ -270,7 +278,7 @@ internal sealed class DogrulamaServisi : BackgroundService
                         // A settings change replaces the whole shield, and acik is read again so
                         // the change check below does not restart it a second time.
                         kalkan = new SaldiriKalkani(ayar, depo, _gunluk.Yaz, null, null,
-                            () => sunucu.LisansKarari().Eylem == GirisEylem.Gecirir);
+                            () => sunucu.LisansKarari().Eylem == GirisEylem.Sor);
                         kalkan.Baslarken(simdi);
                         _gunluk.Yaz("Koruma ayarlari yeniden okundu.");
                         acik = kalkan.Calisir(out _);
@@ -343,9 +351,8 @@ internal sealed class DogrulamaServisi : BackgroundService
     /// </summary>
     private async Task GuncellemeDongusuAsync(CancellationToken durdur)
     {
-        // The Calisma mode turns off update checks; returning here ends the task, and through
-        // WhenAny that stops the service.
-        if (_ayar.GuncellemeKipi == GuncellemeKipi.Calisma)
+        // The Kapali mode turns off update checks; returning here ends only this loop.
+        if (_ayar.GuncellemeKipi == GuncellemeKipi.Kapali)
         {
             _gunluk.Yaz("Guncelleme denetimi kapali.");
             return;
@@ -363,8 +370,8 @@ internal sealed class DogrulamaServisi : BackgroundService
                 if (await istemci.DenetleAsync(durdur).ConfigureAwait(false))
                 {
                     _gunluk.Yaz("Guncelleme uygulaniyor; servis birazdan durdurulacak.");
-                    // Returning ends this task, and because of WhenAny that stops the whole
-                    // service so the update can be applied.
+                    // ExecuteAsync sees the flag and stops the service so the update can be applied.
+                    _guncellendi = true;
                     return;
                 }
                 try { await Task.Delay(aralik, durdur).ConfigureAwait(false); }

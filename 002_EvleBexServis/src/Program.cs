@@ -52,7 +52,8 @@ internal static class Program
         builder.Services.AddSingleton(gunluk);
         // The service receives the same settings path used above, or the default when none was
         // given.
-        builder.Services.AddHostedService(_ => new DogrulamaServisi(ayar, gunluk, ayarYolu ?? Ayarlar.VarsayilanYol));
+        builder.Services.AddHostedService(s => new DogrulamaServisi(ayar, gunluk, ayarYolu ?? Ayarlar.VarsayilanYol,
+            s.GetRequiredService<IHostApplicationLifetime>()));
 
         // Windows service lifetime is registered only without --konsol, so console runs stop with
         // Ctrl+C.
