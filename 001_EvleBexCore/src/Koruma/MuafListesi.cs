@@ -127,7 +127,7 @@ public sealed class MuafListesi
         {
             return adres.PrefixLength;
         }
-        catch (PlatformNotSupportedException)
+        catch (Exception ex) when (ex is PlatformNotSupportedException or NotImplementedException) // Mono: uygulanmamis
         {
             // Bazı bağdaştırıcılarda PrefixLength desteklenmiyor; gerçek alt ağ
             // öneki buradan çıkarılamadığı için en yaygın yerel ağ boyutu (/24)
