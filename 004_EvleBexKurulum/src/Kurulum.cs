@@ -27,7 +27,7 @@ internal static class Kurulum
         if (yuk is null)
         {
             Hata("Kurulum dosyasi eksik: icinde yayin paketi yok.");
-            Hata("Bu exe 'araclar\\paketle.ps1' ile uretilmelidir.");
+            Hata("Bu exe, yayin/ klasoru doluyken derlenmelidir (dotnet build EvleBex.slnx).");
             return 2;
         }
 
@@ -81,7 +81,8 @@ internal static class Kurulum
         Yaz($"Dosyalar: {s.Hedef}  ({yuk.Length / 1024 / 1024} MB paket)");
 
         // Kendimizi de kurulum klasorune kopyala: kaldirma buradan yapilacak.
-        string? ben = Environment.ProcessPath;
+        // Mono'da ProcessPath mono'nun kendisidir; kurulum exe'si giris derlemesidir.
+        string? ben = Assembly.GetEntryAssembly()?.Location;
         string kendim = Path.Combine(s.Hedef, "EvleBex.Kurulum.exe");
         // Skipped when already running from the install folder, since a file cannot be copied onto
         // itself while it is executing.
@@ -248,7 +249,7 @@ internal static class Kurulum
     /// reinstall. A file that cannot be parsed, or whose root is not an object, starts again from
     /// empty, and in that case the template defaults are not added.
     /// </summary>
-    private static void AyarlariYaz(string yol, Secenekler s)
+    internal static void AyarlariYaz(string yol, Secenekler s)
     {
         // Mevcut dosyadaki lisans anahtari yeniden kurulumda korunsun diye
         // once okunur; yoksa sablon yazilir.

@@ -24,7 +24,8 @@ internal static class Program
     private static int Main(string[] args)
     {
         // Komut ciktilarinda Turkce karakterler bozulmasin.
-        Console.OutputEncoding = System.Text.Encoding.UTF8;
+        // BOM'suz: Mono UTF8 ile her akisin basina BOM yazar.
+        Console.OutputEncoding = new System.Text.UTF8Encoding(false);
 
         // Help is checked before anything else, so it works without administrator rights and
         // ignores all other switches.
