@@ -33,7 +33,25 @@ public class OlayKaynagi
         _sonZaman = baslangic ?? DateTimeOffset.Now.AddMinutes(-5);
     }
 
+    /// <summary>
+    /// Mono'da System.Diagnostics.Eventing.Reader yoktur: <see cref="Oku"/> ilk cagrida
+    /// TypeLoadException firlatir; bu bir kez yazilir, sonra bos liste doner.
+    /// </summary>
     public virtual IReadOnlyList<BasarisizGiris> Yenileri()
+    {
+        if (_okunamaz) return [];
+        try { return Oku(); }
+        catch (TypeLoadException)
+        {
+            _okunamaz = true;
+            _gunluk("Guvenlik olay gunlugu bu sistemde okunamiyor; basarisiz girisler sayilmiyor.");
+            return [];
+        }
+    }
+
+    private bool _okunamaz;
+
+    private IReadOnlyList<BasarisizGiris> Oku()
     {
         var sonuc = new List<BasarisizGiris>();
         try
