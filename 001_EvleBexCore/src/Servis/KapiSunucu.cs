@@ -33,8 +33,7 @@ public sealed class KapiSunucu : IDisposable
 
     public KapiDefteri Defter { get; } = new();
 
-    private KapiSunucu(Ayarlar ayar, Action<string> gunluk, string boru, IOturumOrtami ortam,
-        LisansIstemci? lisansIstemci, IKodGonderici? gonderici)
+    private KapiSunucu(Ayarlar ayar, Action<string> gunluk, string boru, IOturumOrtami ortam, IKodGonderici? gonderici)
     {
         _ayar = ayar;
         _gunluk = gunluk;
@@ -43,7 +42,7 @@ public sealed class KapiSunucu : IDisposable
         _depo = KullaniciDeposu.Ac(ayar);
         // Lisans dongusu depoyu kendi baglantisiyla kullanir; boru istekleriyle cakismasin.
         _lisansDepo = KullaniciDeposu.Ac(ayar);
-        _lisans = new LisansYonetici(ayar, _lisansDepo, lisansIstemci ?? LisansIstemci.Kur(ayar), istemciSahipligi: true);
+        _lisans = LisansYonetici.Kur(ayar, _lisansDepo);
         _dogrulayici = new Dogrulayici(ayar, _depo);
         // Hesaplar once ayarlardan, yoksa lisans cevabindan.
         _gonderici = gonderici ?? Gonderici.Kur(ayar,
@@ -52,9 +51,10 @@ public sealed class KapiSunucu : IDisposable
     }
 
     /// <param name="boru">Testler icin baska boru adi.</param>
+    /// <param name="gonderici">Verilmezse ayarlarin ya da lisans cevabinin hesaplariyla <see cref="Gonderici"/>.</param>
     public static KapiSunucu Kur(Ayarlar ayar, Action<string> gunluk, string boru = KapiIstemci.BoruAdi,
-        IOturumOrtami? ortam = null, LisansIstemci? lisansIstemci = null, IKodGonderici? gonderici = null)
-        => new(ayar, gunluk, boru, ortam ?? new GercekOturumOrtami(), lisansIstemci, gonderici);
+        IOturumOrtami? ortam = null, IKodGonderici? gonderici = null)
+        => new(ayar, gunluk, boru, ortam ?? new GercekOturumOrtami(), gonderici);
 
     /// <summary>Iptal edilene dek baglanti kabul eder; her baglanti ayri gorevde karsilanir.</summary>
     public async Task DinleAsync(CancellationToken iptal)
