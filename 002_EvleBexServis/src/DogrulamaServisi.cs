@@ -54,11 +54,12 @@ internal sealed class DogrulamaServisi : BackgroundService
         var kalan = gorevler.ToList();
         while (kalan.Count > 0 && !durdur.IsCancellationRequested && !_guncellendi)
         {
-            Task biten = await Task.WhenAny(kalan.Select(i => i.Item2)).ConfigureAwait(false);
-            var ad = kalan.First(i => i.Item2 == biten).Item1;
-            kalan.RemoveAll(i => i.Item2 == biten);
-            if (!durdur.IsCancellationRequested && !_guncellendi)
+            await Task.WhenAny(kalan.Select(i => i.Item2)).ConfigureAwait(false);
+            if (durdur.IsCancellationRequested || _guncellendi) break;
+            // Hemen biten donguler ayni tamamlanmis gorevi paylasabilir; gorev degil durum aranir.
+            foreach (var (ad, biten) in kalan.Where(i => i.Item2.IsCompleted))
                 _gunluk.Yaz($"{ad} dongusu bitti" + (biten.Exception is { } h ? $": {h.InnerException?.Message}" : "") + "; diger donguler suruyor.");
+            kalan.RemoveAll(i => i.Item2.IsCompleted);
         }
         var nedeni = durdur.IsCancellationRequested ? "durdurma istendi"
             : _guncellendi ? "guncelleme uygulaniyor" : "butun donguler bitti";
