@@ -52,4 +52,8 @@ static class Gecici
         Directory.CreateDirectory(yol);
         return yol;
     }
+
+    /// <summary>Bos, gecici bir veri klasorunun ayarlari.</summary>
+    public static EvleBex.Core.Ayar.Ayarlar Ayar() =>
+        EvleBex.Core.Ayar.Ayarlar.Oku(Path.Combine(Klasor(), "ayarlar.json"));
 }
