@@ -42,10 +42,11 @@ public sealed class KullaniciEklePenceresi : Form
     private readonly RadioButton _epostaSecim = new();
     private readonly TextBox _hedef = new();
 
-    public KullaniciEklePenceresi(Ayarlar ayar)
+    public KullaniciEklePenceresi(Ayarlar ayar, string? ad = null)
     {
         _ayar = ayar;
         Kur();
+        _kullanici.Text = ad ?? "";
     }
 
     private void Kur()

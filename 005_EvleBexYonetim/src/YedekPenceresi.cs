@@ -53,7 +53,7 @@ public sealed class YedekPenceresi : Form
         Controls.Add(baslik);
         y += 34;
 
-        foreach (Kapsam k in new[] { Kapsam.Yonetici, Kapsam.Motor, Kapsam.Gecmis, Kapsam.Guvenlik })
+        foreach (Kapsam k in new[] { Kapsam.Kullanicilar, Kapsam.Ayarlar, Kapsam.Etkinlik, Kapsam.Koruma })
         {
             // In backup mode the default Hepsi makes every box checked and enabled. In restore
             // mode, scopes missing from the package stay unchecked and locked.
@@ -123,12 +123,12 @@ public sealed class YedekPenceresi : Form
         {
             // Rebuilt from scratch on every click so boxes unticked since the last attempt are
             // dropped. With none ticked, the window stays open and warns.
-            SecilenKapsam = Kapsam.Hicbiri;
+            SecilenKapsam = Kapsam.Yok;
             foreach (var (k, kutu) in _kutular)
             {
                 if (kutu.Checked) SecilenKapsam |= k;
             }
-            if (SecilenKapsam == Kapsam.Hicbiri)
+            if (SecilenKapsam == Kapsam.Yok)
             {
                 MessageBox.Show(this, "En az bir şey seçin.", Text, MessageBoxButtons.OK, MessageBoxIcon.Warning);
                 return;
@@ -142,14 +142,14 @@ public sealed class YedekPenceresi : Form
     }
 
     /// <summary>
-    /// Scopes not in this list, such as Hepsi or Hicbiri, get an empty note.
+    /// Scopes not in this list, such as Hepsi or Yok, get an empty note.
     /// </summary>
     private static string Not(Kapsam k) => k switch
     {
-        Kapsam.Yonetici => "Doğrulama anahtarları, telefonlar, yedek kodlar — yerine konamaz.",
-        Kapsam.Motor => "Süreler, koruma eşiği, muaf hesaplar. Lisans ve veri klasörü taşınmaz.",
-        Kapsam.Gecmis => "Geçmiş oturumlar ve çalışma / boşta süreleri; raporlar için.",
-        Kapsam.Guvenlik => "Engellenen adresler ve başarısız giriş denemeleri.",
+        Kapsam.Kullanicilar => "Doğrulama anahtarları, telefonlar, yedek kodlar — yerine konamaz.",
+        Kapsam.Ayarlar => "Süreler, koruma eşiği, muaf hesaplar. Lisans ve veri klasörü taşınmaz.",
+        Kapsam.Etkinlik => "Geçmiş oturumlar ve çalışma / boşta süreleri; raporlar için.",
+        Kapsam.Koruma => "Engellenen adresler ve başarısız giriş denemeleri.",
         _ => "",
     };
 }

@@ -351,7 +351,7 @@ public sealed class YonetimPenceresi : Form
         catch (Exception) { return 0; }
     }
 
-    void KullaniciEkle()
+    internal void KullaniciEkle(string? ad = null)
     {
         // The limit check is skipped entirely when no limit is known.
         if (_azamiKullanici > 0)
@@ -370,7 +370,7 @@ public sealed class YonetimPenceresi : Form
                 return;
             }
         }
-        using var pencere = new KullaniciEklePenceresi(_ayar);
+        using var pencere = new KullaniciEklePenceresi(_ayar, ad);
         pencere.ShowDialog(this);
         // The list is refreshed after the dialog closes whatever the outcome, because the dialog
         // may have written to the store.
@@ -449,18 +449,18 @@ public sealed class YonetimPenceresi : Form
     {
         // The current password must be confirmed first. The verification dialog is disposed before
         // the new-password dialog opens, and a cancel stops both steps.
-        using (var dogrulama = new ParolaPenceresi(_ayar, _ayarYolu, yeniParolaIste: false))
+        using (var dogrulama = new ParolaPenceresi(_ayar, _ayarYolu, belirleme: false))
         {
             if (dogrulama.ShowDialog(this) != DialogResult.OK) return;
         }
-        using var pencere = new ParolaPenceresi(_ayar, _ayarYolu, yeniParolaIste: true);
+        using var pencere = new ParolaPenceresi(_ayar, _ayarYolu, belirleme: true);
         if (pencere.ShowDialog(this) == DialogResult.OK)
             Durum("Yönetim parolası değiştirildi.");
     }
 
-    void AnahtarGir()
+    internal void AnahtarGir(string? anahtar = null)
     {
-        var anahtar = Soru("Lisans anahtarı", "CRM'den aldığınız anahtarı girin:", _ayar.LisansAnahtar);
+        anahtar ??= Soru("Lisans anahtarı", "CRM'den aldığınız anahtarı girin:", _ayar.LisansAnahtar);
         if (anahtar == null) return;
         try
         {

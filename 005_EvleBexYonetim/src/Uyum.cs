@@ -1,0 +1,30 @@
+// net48 uyumu: kodun cagirdigi .NET 8 WinForms API'lerinden .NET Framework 4.8'de olmayanlar (../shared/DESIGN.md).
+namespace System.Windows.Forms
+{
+    /// <summary>.NET Framework'te DPI kipi app.config ile secilir; burada yalniz ad olarak var.</summary>
+    public enum HighDpiMode { DpiUnaware, SystemAware, PerMonitor, PerMonitorV2, DpiUnawareGdiScaled }
+}
+
+// Kuresel ad alaninda: ApplicationConfiguration da orada.
+internal static class Uyum
+{
+    extension(Application)
+    {
+        public static bool SetHighDpiMode(HighDpiMode highDpiMode) => false;
+    }
+
+    extension(Control.ControlCollection denetimler)
+    {
+        public void AddRange(params Control[] controls) => denetimler.AddRange(controls);
+    }
+
+    extension(TextBox kutu)
+    {
+        /// <summary>Ipucu yazisi cizilmez; deger yalniz saklanir.</summary>
+        public string PlaceholderText
+        {
+            get => kutu.Tag as string ?? "";
+            set => kutu.Tag = value;
+        }
+    }
+}
