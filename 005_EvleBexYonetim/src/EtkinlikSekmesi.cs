@@ -218,7 +218,7 @@ public sealed class EtkinlikSekmesi : UserControl
         // OzelGorunurluk. Any index not listed falls back to 6 days, as for "Son 7 gün".
         var gun = _aralik.SelectedIndex switch { 0 => 0, 2 => 29, 3 => 89, _ => 6 };
         var simdi = DateTimeOffset.Now;
-        return (simdi.AddDays(-gun), simdi);
+        return (new DateTimeOffset(DateTime.Today.AddDays(-gun)), simdi);
     }
 
     private void Yenile()

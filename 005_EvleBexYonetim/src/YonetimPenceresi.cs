@@ -256,6 +256,7 @@ public sealed class YonetimPenceresi : Form
             var firma = LisansliFirma();
             _lisans.Text = string.IsNullOrWhiteSpace(firma) ? Dil.Al("Lisans     : {0}", _ayar.LisansAnahtar) : Dil.Al("Lisans     : {0}   ({1})", firma, _ayar.LisansAnahtar);
             _lisans.ForeColor = Color.Black;
+            _denemeSerit.Visible = false;
         }
         else
         {
