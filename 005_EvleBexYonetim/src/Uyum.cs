@@ -20,11 +20,11 @@ internal static class Uyum
 
     extension(TextBox kutu)
     {
-        /// <summary>Ipucu yazisi cizilmez; deger yalniz saklanir.</summary>
+        /// <summary>.NET Framework kutusunda ipucu yazisi yok; atama bir sey yapmaz.</summary>
         public string PlaceholderText
         {
-            get => kutu.Tag as string ?? "";
-            set => kutu.Tag = value;
+            get => "";
+            set { }
         }
     }
 }
