@@ -1,5 +1,7 @@
 /* Stands in for user32.dll, the functions the code declares: SetWinEventHook installs no hook
-   (returns 0), so the gate (KapiPenceresi) relies on its own polling; UnhookWinEvent fails. */
+   (returns 0), so the gate (KapiPenceresi) relies on its own polling; UnhookWinEvent fails.
+   ShowWindow, BringWindowToTop and SetForegroundWindow (the gate's Oturum.OneGetir) have no
+   other window to pass over here: they succeed. */
 #include <stdint.h>
 
 void *SetWinEventHook(uint32_t enDusuk, uint32_t enYuksek, void *modul, void *geriCagirim,
@@ -9,3 +11,7 @@ void *SetWinEventHook(uint32_t enDusuk, uint32_t enYuksek, void *modul, void *ge
 }
 
 int UnhookWinEvent(void *kanca) { return 0; }
+
+int ShowWindow(void *pencere, int komut) { return 1; }
+int BringWindowToTop(void *pencere) { return 1; }
+int SetForegroundWindow(void *pencere) { return 1; }
