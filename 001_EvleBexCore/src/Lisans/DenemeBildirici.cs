@@ -48,23 +48,11 @@ public sealed class DenemeBildirici : IDisposable
             Surum = Ayarlar.Surum,
             Sunucu = ayar.SunucuAdi,
             Zaman = an.ToString("o"),
-            Durum = depo is null ? null : Ozet(depo.Say(an)),
+            Durum = depo is null ? null : LisansYonetici.Ozetle(depo.Say(an)),
         };
         using var yanit = await _http.PostAsJsonAsync(ayar.DenemeAdres, istek, iptal).ConfigureAwait(false);
         return yanit.IsSuccessStatusCode;
     }
-
-    private static DurumOzeti Ozet(KullaniciDeposu.Sayim sayim) => new()
-    {
-        Surum = Ayarlar.Surum,
-        Isletim = Environment.OSVersion.VersionString,
-        ServisDurumu = "calisiyor",
-        KullaniciSayisi = sayim.KullaniciSayisi,
-        Kurulu2fa = sayim.Kurulu2fa,
-        Basarili24s = sayim.Basarili24s,
-        Basarisiz24s = sayim.Basarisiz24s,
-        SonGiris = sayim.SonGiris?.ToString("o"),
-    };
 
     public void Dispose()
     {

@@ -88,19 +88,9 @@ public sealed class LisansYonetici : IDisposable
         DateTimeOffset simdi, bool olayIzni)
     {
         var sayim = _depo.Say(simdi);
-        var durum = new DurumOzeti
-        {
-            Surum = Ayarlar.Surum,
-            Isletim = Environment.OSVersion.VersionString,
-            ServisDurumu = "calisiyor",
-            KullaniciSayisi = sayim.KullaniciSayisi,
-            Kurulu2fa = sayim.Kurulu2fa,
-            Basarili24s = sayim.Basarili24s,
-            Basarisiz24s = sayim.Basarisiz24s,
-            SonGiris = sayim.SonGiris?.ToString("o"),
-            Uyari = Uyari(sayim),
-            KullanimOzeti = KullanimHazirla(simdi),
-        };
+        var durum = Ozetle(sayim);
+        durum.Uyari = Uyari(sayim);
+        durum.KullanimOzeti = KullanimHazirla(simdi);
 
         if (!olayIzni)
         {
@@ -169,6 +159,19 @@ public sealed class LisansYonetici : IDisposable
         var ikinciYok = sayim.KullaniciSayisi - sayim.Kurulu2fa;
         return ikinciYok > 0 ? $"{ikinciYok} kullanici ikinci adimi henuz kurmadi." : null;
     }
+
+    /// <summary>Sayimdan durum ozetinin ortak alanlari (lisans ve deneme bildirimi).</summary>
+    internal static DurumOzeti Ozetle(KullaniciDeposu.Sayim sayim) => new()
+    {
+        Surum = Ayarlar.Surum,
+        Isletim = Environment.OSVersion.VersionString,
+        ServisDurumu = "calisiyor",
+        KullaniciSayisi = sayim.KullaniciSayisi,
+        Kurulu2fa = sayim.Kurulu2fa,
+        Basarili24s = sayim.Basarili24s,
+        Basarisiz24s = sayim.Basarisiz24s,
+        SonGiris = sayim.SonGiris?.ToString("o"),
+    };
 
     /// <summary>Lokal deneme sayacinin durumu — <see cref="Son"/>'dan bagimsizdir.</summary>
     public DenemeDurumu Deneme(DateTimeOffset? an = null) => _deneme.Durum(an ?? DateTimeOffset.Now);
