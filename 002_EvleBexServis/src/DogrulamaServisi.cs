@@ -19,7 +19,7 @@ namespace EvleBex.Servis;
 /// </summary>
 internal sealed class DogrulamaServisi : BackgroundService
 {
-    private readonly Ayarlar _ayar;
+    private Ayarlar _ayar;
     private readonly Gunluk _gunluk;
     private readonly string _ayarYolu;
     private readonly IHostApplicationLifetime? _omur;
@@ -238,6 +238,9 @@ internal sealed class DogrulamaServisi : BackgroundService
                     if (yeniAyar != null)
                     {
                         tetikleyici.AyarYenile(yeniAyar);
+                        // Kapi sunucusu ve lisans dongusu de yeni ayarla surer.
+                        sunucu.AyarYenile(yeniAyar);
+                        _ayar = yeniAyar;
                         _gunluk.Yaz($"Kapi ayarlari yeniden okundu. {(yeniAyar.KapiZorunlu ? "Kapi zorunlu." : "Kapi zorunlu degil.")}");
                     }
                     tetikleyici.Denetle();

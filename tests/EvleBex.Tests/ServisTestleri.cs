@@ -104,6 +104,19 @@ public class ServisTestleri
     }
 
     [Fact]
+    public void DegisenAyarAyniSunucununDurumCevabinaGecer()
+    {
+        using var k = new Kurgu().Baslat(Yontem.Uygulama, kurulu: true);
+        Assert.Equal(KapiEylem.Sor, k.Istemci.Durum().Eylem);
+
+        // Servisin kapi dongusu gibi: dosyadan yeniden okunan ayar calisan sunucuya verilir.
+        k.Sunucu.AyarYenile(new Ayarlar { VeriKlasoru = k.Ayar.VeriKlasoru, AzamiDeneme = 3, MuafHesaplar = [Ben] });
+        var durum = k.Istemci.Durum();
+        Assert.Equal((KapiEylem.Gec, 3), (durum.Eylem, durum.AzamiDeneme));
+        Assert.False(k.Sunucu.KapiGerekli(Ben));
+    }
+
+    [Fact]
     public void KurulumHedefeKodGonderirYedekKodlarlaBiter()
     {
         using var k = new Kurgu().Baslat(Yontem.Eposta, kurulu: false);

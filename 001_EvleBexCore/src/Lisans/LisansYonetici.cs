@@ -14,7 +14,7 @@ namespace EvleBex.Core.Lisans;
 /// </summary>
 public sealed class LisansYonetici : IDisposable
 {
-    private readonly Ayarlar _ayar;
+    private Ayarlar _ayar;
     private readonly KullaniciDeposu _depo;
     private readonly LisansIstemci _istemci;
     private readonly bool _istemciBenim;
@@ -35,6 +35,9 @@ public sealed class LisansYonetici : IDisposable
 
     public static LisansYonetici Kur(Ayarlar ayar, KullaniciDeposu depo)
         => new(ayar, depo, LisansIstemci.Kur(ayar), istemciSahipligi: true);
+
+    /// <summary>Degisen ayarlar; son sonuc ve deneme kaydi korunur.</summary>
+    public void AyarYenile(Ayarlar ayar) => _ayar = ayar;
 
     /// <summary>
     /// Son alinan dogrulama sonucu. Henuz dogrulama yapilmadiysa <c>null</c>.

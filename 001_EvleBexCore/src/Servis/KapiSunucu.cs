@@ -18,13 +18,13 @@ namespace EvleBex.Core.Servis;
 /// </summary>
 public sealed class KapiSunucu : IDisposable
 {
-    private readonly Ayarlar _ayar;
+    private Ayarlar _ayar;
     private readonly Action<string> _gunluk;
     private readonly string _boru;
     private readonly KullaniciDeposu _depo;
     private readonly KullaniciDeposu _lisansDepo;
     private readonly LisansYonetici _lisans;
-    private readonly Dogrulayici _dogrulayici;
+    private Dogrulayici _dogrulayici;
     private readonly IKodGonderici _gonderici;
     private readonly IOturumOrtami _ortam;
     private readonly object _kilit = new();
@@ -251,6 +251,13 @@ public sealed class KapiSunucu : IDisposable
         if (oturum is not { } o) return;
         Defter.Gecti(o);
         lock (_gecenler) _gecenler.Add(o);
+    }
+
+    /// <summary>Degisen ayarlar: kapi kararlari ve lisans dogrulamasi bundan sonra bunlarla verilir.</summary>
+    public void AyarYenile(Ayarlar ayar)
+    {
+        lock (_kilit) (_ayar, _dogrulayici) = (ayar, new Dogrulayici(ayar, _depo));
+        _lisans.AyarYenile(ayar);
     }
 
     /// <summary>Oturum acan kullanici icin kapi acilmali mi (kaydi var, muaf degil, lisans atlatmiyor).</summary>
