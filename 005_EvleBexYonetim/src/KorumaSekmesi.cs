@@ -694,12 +694,15 @@ public sealed class KorumaSekmesi : UserControl
         try
         {
             // Addresses are compared case-insensitively so the same entry is not added twice. The
-            // file is written only when the list actually changes.
-            if (!_ayar.MuafAdresler.Contains(adres, StringComparer.OrdinalIgnoreCase))
+            // file is read again and written only when the list actually changes, so every other
+            // key keeps what the file holds.
+            var ayar = Ayarlar.Oku(_ayarYolu);
+            if (!ayar.MuafAdresler.Contains(adres, StringComparer.OrdinalIgnoreCase))
             {
-                _ayar.MuafAdresler = [.. _ayar.MuafAdresler, adres];
-                _ayar.Yaz(null);
+                ayar.MuafAdresler = [.. ayar.MuafAdresler, adres];
+                ayar.Yaz(_ayarYolu);
             }
+            _ayar.MuafAdresler = ayar.MuafAdresler;
 
             // The block is lifted even when the address was already exempt, so repeating the
             // action is harmless.

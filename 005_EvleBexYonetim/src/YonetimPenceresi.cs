@@ -466,11 +466,13 @@ public sealed class YonetimPenceresi : Form
         try
         {
             // The key is trimmed and upper-cased before saving, so pasted spaces or lowercase
-            // letters do not change the stored value.
+            // letters do not change the stored value. The file is read again first, so settings
+            // saved on the tabs since the last refresh are kept.
+            _ayar = Ayarlar.Oku(_ayarYolu);
             _ayar.LisansAnahtar = anahtar.Trim().ToUpperInvariant();
             _ayar.Yaz(_ayarYolu);
-            Durum("Anahtar kaydedildi. Servis en geç bir saat içinde doğrulayacak; hemen olsun derseniz servisi yeniden başlatın.");
             Yenile();
+            Durum("Anahtar kaydedildi. Servis en geç bir saat içinde doğrulayacak; hemen olsun derseniz servisi yeniden başlatın.");
         }
         catch (Exception ex) { Hata(ex); }
     }
@@ -593,7 +595,8 @@ public sealed class YonetimPenceresi : Form
             using var depo = KullaniciDeposu.Ac(_ayar);
             // The user count is read before export, only to report it in the confirmation message.
             var sayi = depo.Hepsi().Count;
-            File.WriteAllBytes(kaydet.FileName, Aktarim.DisaAktar(_ayar, depo, parola, secim.SecilenKapsam));
+            // The settings are read from the file, so the backup holds what is saved now.
+            File.WriteAllBytes(kaydet.FileName, Aktarim.DisaAktar(Ayarlar.Oku(_ayarYolu), depo, parola, secim.SecilenKapsam));
             MessageBox.Show(this, Dil.Al("Yedek yazıldı: {0}\n\nİçinde {1} kullanıcı ve ayarlar var.\n\nParolayı kaybederseniz dosya açılamaz; başka kurtarma yolu yok.", kaydet.FileName, sayi), Dil.Al("Yedek"), MessageBoxButtons.OK, MessageBoxIcon.Information);
             Durum(Dil.Al("Yedek yazıldı."));
         }
@@ -622,7 +625,7 @@ public sealed class YonetimPenceresi : Form
             using var depo = KullaniciDeposu.Ac(_ayar);
             // The import writes both the users and the settings file. Part of the change only
             // takes effect after the service restarts, as the message below says.
-            var sonuc = Aktarim.IceAktar(veri, _ayar, depo, parola, _ayarYolu, secim.SecilenKapsam);
+            var sonuc = Aktarim.IceAktar(veri, Ayarlar.Oku(_ayarYolu), depo, parola, _ayarYolu, secim.SecilenKapsam);
             MessageBox.Show(this, Dil.Al("{0} kullanıcı yazıldı, ayarlar güncellendi.\n\nDeğişikliğin tamamı için servisi yeniden başlatın.", sonuc.Kullanici), Dil.Al("Geri yükle"), MessageBoxButtons.OK, MessageBoxIcon.Information);
             Yenile();
         }
