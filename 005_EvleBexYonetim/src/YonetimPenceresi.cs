@@ -449,7 +449,9 @@ public sealed class YonetimPenceresi : Form
     void ParolaDegistir()
     {
         // The current password must be confirmed first. The verification dialog is disposed before
-        // the new-password dialog opens, and a cancel stops both steps.
+        // the new-password dialog opens, and a cancel stops both steps. The file is read again
+        // first, so the dialogs write back the settings saved on the tabs since the last refresh.
+        _ayar = Ayarlar.Oku(_ayarYolu);
         using (var dogrulama = new ParolaPenceresi(_ayar, _ayarYolu, belirleme: false))
         {
             if (dogrulama.ShowDialog(this) != DialogResult.OK) return;
