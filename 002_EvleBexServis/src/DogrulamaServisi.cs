@@ -65,6 +65,11 @@ internal sealed class DogrulamaServisi : BackgroundService
             : _guncellendi ? "guncelleme uygulaniyor" : "butun donguler bitti";
         _gunluk.Yaz($"--- servis duruyor ({nedeni})");
         if (_guncellendi) _omur?.StopApplication();
+        // Sunucu, onu kullanan donguler durdurma istegiyle (guncellemede StopApplication'in
+        // istegiyle) bitmeden kapatilmaz. Boru dinleyicisi sunucunun kendi dongusudur ve Mono'da
+        // bekleyisi iptalle bitmez; o beklenmez.
+        try { await Task.WhenAll(kalan.Where(i => i.Item2 != gorevler[0].Item2).Select(i => i.Item2)).ConfigureAwait(false); }
+        catch (Exception hata) when (hata is not OperationCanceledException) { _gunluk.Yaz($"Dongu hatayla bitti: {hata.GetType().Name}: {hata.Message}"); }
     }
 
     /// <summary>Onceki calismalardan kalan portal kurallarini kaldirir; basarisizlik gunluge yazilir.</summary>

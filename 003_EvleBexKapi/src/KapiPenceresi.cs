@@ -281,8 +281,8 @@ public sealed class KapiPenceresi : Form
     {
         "sms" => Dil.Al("Telefonunuza gönderilen kodu girin."),
         "eposta" => Dil.Al("E-posta adresinize gönderilen kodu girin."),
-        _ => ("Doğrulama uygulamanızdaki 6 haneli kodu girin.\n" +
-              "Telefonunuz yanınızda değilse yedek kodlarınızdan birini kullanabilirsiniz.")
+        _ => (Dil.Al("Doğrulama uygulamanızdaki 6 haneli kodu girin.\n") +
+              Dil.Al("Telefonunuz yanınızda değilse yedek kodlarınızdan birini kullanabilirsiniz."))
     };
 
     /// <summary>

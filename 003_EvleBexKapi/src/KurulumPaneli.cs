@@ -399,8 +399,8 @@ public sealed class KurulumPaneli : Panel
 
     private void ErteleyiTazele()
     {
-        // Zero or negative hides the button for good in this card; there is no path that raises
-        // the count again.
+        // Zero or negative hides the button and says why; a larger count from the start reply
+        // shows it again and clears that message.
         if (_kalanAtlama <= 0)
         {
             _ertele.Visible = false;
@@ -408,6 +408,7 @@ public sealed class KurulumPaneli : Panel
             return;
         }
         _ertele.Visible = true;
+        _mesaj.Text = "";
         // Singular wording for the last allowance; 2 or more show the number.
         _ertele.Text = _kalanAtlama == 1
             ? Dil.Al("Şimdi değil (son erteleme hakkınız)")

@@ -20,7 +20,8 @@ internal static class DilArayuz
     /// </summary>
     private static void Gez(Control denetim)
     {
-        if (!string.IsNullOrEmpty(denetim.Text))
+        // Sekme başlığı TabControl'üyle birlikte aşağıda çevrilir; ikinci kez çevrilmesin.
+        if (!string.IsNullOrEmpty(denetim.Text) && denetim is not TabPage)
             denetim.Text = Dil.Al(denetim.Text);
 
         if (denetim is ListView lv)
@@ -50,8 +51,8 @@ internal static class DilArayuz
                 sayfa.Text = Dil.Al(sayfa.Text);
         }
 
-        // Recursion covers nested panels and tab pages, since a TabControl's pages are also in its
-        // Controls.
+        // Recursion covers nested panels and the contents of tab pages, since a TabControl's pages
+        // are also in its Controls.
         foreach (Control cocuk in denetim.Controls)
             Gez(cocuk);
     }

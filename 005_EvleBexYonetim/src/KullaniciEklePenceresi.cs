@@ -304,7 +304,10 @@ public sealed class KullaniciEklePenceresi : Form
         // 8 pixels per module plus the quiet zone give a large source image, which the 260 px box
         // scales down. Scanners need that margin.
         using var buf = new MemoryStream(png.GetGraphic(pixelsPerModule: 8, drawQuietZones: true));
-        return Image.FromStream(buf);
+        using var ham = Image.FromStream(buf);
+        // A copy is made because a GDI+ image read from a stream needs that stream for its whole
+        // life, and the stream is disposed here.
+        return new Bitmap(ham);
     }
 
     protected override void Dispose(bool disposing)

@@ -82,4 +82,19 @@ public class OturumTestleri
         using var gunluk = new StreamReader(zip.GetEntry("xl/worksheets/sheet2.xml")!.Open());
         Assert.Contains(">eksik<", gunluk.ReadToEnd());
     }
+
+    [Fact]
+    public void AyniNumarayiAlanYeniKullaniciYeniKayitAcar()
+    {
+        using var depo = KullaniciDeposu.Ac(Gecici.Ayar());
+        var t = new DateTimeOffset(DateTime.Today.AddHours(9));
+        var kayitci = new OturumKayitci(depo);
+        // Ahmet iki denetim arasinda cikar, Mehmet ayni 2. oturum numarasiyla girer.
+        for (int dk = 0; dk <= 20; dk++)
+            kayitci.Denetle([new(2, dk < 10 ? "ahmet" : "mehmet", OturumDurumu.Aktif, TimeSpan.Zero, TimeSpan.Zero)], t.AddMinutes(dk));
+
+        var oturumlar = depo.Oturumlar(t, t.AddHours(1));
+        Assert.Equal([("ahmet", t.AddMinutes(10), 9), ("mehmet", (DateTimeOffset?)null, 10)],
+            oturumlar.Select(o => (o.Kullanici, o.Bitis, o.Calisma)));
+    }
 }

@@ -14,7 +14,7 @@ public class RaporTestleri
         var genis = Enumerable.Range(0, 28).Select(i => i.ToString()).ToArray();
         ExcelYazici.Yaz(yol,
         [
-            new("Ozet/2024:[1]", [["2024", "Ad"], ["42.5", "a<b & 'c\" \u0001x"], [null!, "-3"]]),
+            new("Ozet/2024:[1]", [["2024", "Ad"], ["42.5", "a<b & 'c\" \u0001x"], [null!, "-3"], ["12,5", "(5)"]]),
             new(new string('u', 40), [genis]),
         ]);
 
@@ -35,6 +35,8 @@ public class RaporTestleri
         Assert.Equal(("inlineStr", "a<b & 'c\" x"), hucreler["B2"]);
         Assert.Equal(("inlineStr", ""), hucreler["A3"]);
         Assert.Equal((null, "-3"), hucreler["B3"]);
+        // Virgullu ondalik ve parantez sayiya cevrilmez (125 ya da -5 olurdu), metin kalir.
+        Assert.Equal([("inlineStr", "12,5"), ("inlineStr", "(5)")], [hucreler["A4"], hucreler["B4"]]);
         var ikinci = Oku("xl/worksheets/sheet2.xml").Descendants(m + "c").Select(c => (string)c.Attribute("r")!).ToList();
         Assert.Equal(["Z1", "AA1", "AB1"], ikinci.Skip(25));
 

@@ -275,7 +275,7 @@ public sealed class GuncellemeIstemci : IDisposable
                 Arguments = $"/sessiz /hedef \"{hedef}\" /veri \"{veri}\"",
                 UseShellExecute = false,
                 CreateNoWindow = true
-            });
+            })?.Dispose();
             return true;
         }
         catch (Exception e)

@@ -13,12 +13,15 @@ public sealed class ParolaSifirlama : IDisposable
 {
     private readonly Ayarlar _ayar;
     private readonly HttpClient _http;
+    private readonly bool _httpBenim;
     private readonly byte[] _acikAnahtar;
     private readonly string _cihaz;
 
     public ParolaSifirlama(Ayarlar ayar, HttpClient? http = null)
     {
         _ayar = ayar;
+        // Only a client created here is disposed in Dispose; an injected client stays the caller's.
+        _httpBenim = http == null;
         _http = http ?? new HttpClient { Timeout = TimeSpan.FromSeconds(30) };
         // The key is decoded once here, so a bad configured key fails when the object is built,
         // not at verify time.
@@ -136,7 +139,7 @@ public sealed class ParolaSifirlama : IDisposable
 
     public void Dispose()
     {
-        _http.Dispose();
+        if (_httpBenim) _http.Dispose();
     }
 
     private sealed class Cevap

@@ -12,8 +12,8 @@ namespace EvleBex.Core.Oturumlar;
 /// </summary>
 public sealed class OturumKayitci
 {
-    // oturum kimliği -> açık kaydın id'si
-    private readonly Dictionary<uint, long> _acik = new();
+    // oturum kimliği -> açık kaydın id'si ve kullanıcısı
+    private readonly Dictionary<uint, (long Id, string Kullanici)> _acik = new();
     private readonly KullaniciDeposu _depo;
     private readonly Action<string> _gunluk;
 
@@ -35,7 +35,8 @@ public sealed class OturumKayitci
     }
 
     /// <summary>
-    /// Keyed by WTS session id. An id absent from _acik opens a new record.
+    /// Keyed by WTS session id. An id absent from _acik opens a new record; an id that another
+    /// user now holds closes the previous user's record and opens a new one.
     /// </summary>
     public void Denetle(IReadOnlyList<OturumBilgisi> oturumlar, DateTimeOffset an)
     {
@@ -46,12 +47,15 @@ public sealed class OturumKayitci
             if (!o.KullaniciOturumu) continue;
             suanki.Add(o.Kimlik);
 
-            if (!_acik.TryGetValue(o.Kimlik, out var id))
+            bool bilinen = _acik.TryGetValue(o.Kimlik, out var kayit);
+            if (!bilinen || kayit.Kullanici != o.Kullanici)
             {
-                id = _depo.OturumAc(o.Kullanici, o.Kimlik, an);
-                _acik[o.Kimlik] = id;
+                // İki denetim arasında çıkıp giren başka kullanıcı aynı numarayı alabilir.
+                if (bilinen) _depo.OturumKapat(kayit.Id, an);
+                kayit = (_depo.OturumAc(o.Kullanici, o.Kimlik, an), o.Kullanici);
+                _acik[o.Kimlik] = kayit;
             }
-            _depo.OturumIsle(id, Tur(o), an);
+            _depo.OturumIsle(kayit.Id, Tur(o), an);
         }
 
         // WTS'te artık olmayanlar kapanmıştır.
@@ -59,7 +63,7 @@ public sealed class OturumKayitci
         {
             // The keys were copied with ToList because removing from a dictionary while
             // enumerating its keys throws.
-            _depo.OturumKapat(_acik[kimlik], an);
+            _depo.OturumKapat(_acik[kimlik].Id, an);
             _acik.Remove(kimlik);
         }
     }

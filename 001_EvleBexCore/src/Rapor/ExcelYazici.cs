@@ -121,8 +121,9 @@ public static class ExcelYazici
                 var metin = satir[c] ?? "";
                 var refr = Sutun(c) + (r + 1);
                 // Sayı gibi görünüyorsa sayı yaz — Excel onu toplayıp işler. Başlık satırı
-                // hep metin kalsın diye ilk satırda bakmıyoruz.
-                if (r > 0 && double.TryParse(metin, NumberStyles.Any, CultureInfo.InvariantCulture, out var sayi))
+                // hep metin kalsın diye ilk satırda bakmıyoruz. Binlik ayırıcı ve parantez sayı
+                // sayılmaz: "12,5" 125, "(5)" -5 olurdu; onlar metin kalır.
+                if (r > 0 && double.TryParse(metin, NumberStyles.Float, CultureInfo.InvariantCulture, out var sayi))
                     s.Append($"<c r=\"{refr}\"><v>{sayi.ToString(CultureInfo.InvariantCulture)}</v></c>");
                 else
                     // inlineStr: ayrı bir sharedStrings dosyası yok, yazının kendisi içeride.

@@ -317,7 +317,7 @@ public sealed partial class DosyaKapisi
 
     private const string Profilliste = @"SOFTWARE\Microsoft\Windows NT\CurrentVersion\ProfileList";
 
-    /// <summary>Kullanicinin kayit defterindeki Belgeler yonlendirmesi; profil disini gostermiyorsa null.</summary>
+    /// <summary>Kullanicinin kayit defterindeki Belgeler yonlendirmesi; yoksa ya da klasor yoksa null.</summary>
     private static string Yonlendirme(string kullanici, string profil)
     {
         try
@@ -338,8 +338,9 @@ public sealed partial class DosyaKapisi
             yol = yol.Replace("%USERPROFILE%", profil, StringComparison.OrdinalIgnoreCase);
             yol = Environment.ExpandEnvironmentVariables(yol);
 
-            // Profilin icini gosteren yonlendirme sayilmaz; o yol zaten ayrica denenir.
-            return !yol.StartsWith(profil, StringComparison.OrdinalIgnoreCase) && Directory.Exists(yol)
+            // Profilin icini (ornegin bir esitleme klasorunu) gosteren yonlendirme de gercek
+            // Belgeler'dir; yalnizca profilin Documents'i ayrica denenir.
+            return Directory.Exists(yol)
                 ? yol
                 : null;
         }
