@@ -59,7 +59,7 @@ public static class Dil
 
     /// <summary>İstenen dilde: çeviri yoksa Türkçe döner.</summary>
     public static string Cevir(string kod, string turkce) =>
-        Ingilizce(kod) && EvleBex.Core.Ingilizce.Sozluk.TryGetValue(turkce, out string? iki) ? iki : turkce;
+        Ingilizce(kod) && EvleBex.Core.Ingilizce.Sozluk.TryGetValue(turkce, out string? ceviri) ? ceviri : turkce;
 
     public static string Cevir(string kod, string turkce, params object[] deger) =>
         string.Format(System.Globalization.CultureInfo.InvariantCulture, Cevir(kod, turkce), deger);
