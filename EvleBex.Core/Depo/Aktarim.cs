@@ -68,7 +68,7 @@ public static class Aktarim
             [JsonPropertyName("devredisi")] public bool DevreDisi { get; set; }
             [JsonPropertyName("olusturma")] public DateTimeOffset Olusturma { get; set; }
 
-            public static KullaniciKaydi Ndan(Kullanici k) => new()
+            public static KullaniciKaydi Kullanicidan(Kullanici k) => new()
             {
                 Ad = k.Ad,
                 GoruntuAd = k.GoruntuAd,
@@ -134,7 +134,7 @@ public static class Aktarim
         };
         if (kapsam.HasFlag(Kapsam.Ayarlar)) paket.Ayarlar = AyarSozlugu(ayar);
         if (kapsam.HasFlag(Kapsam.Kullanicilar))
-            paket.Kullanicilar = [.. depo.Hepsi().Select(KullaniciKaydi.Ndan)];
+            paket.Kullanicilar = [.. depo.Hepsi().Select(KullaniciKaydi.Kullanicidan)];
         // Ayarlar is left out because its data is the settings dictionary, not table rows.
         foreach (Kapsam k in new[] { Kapsam.Kullanicilar, Kapsam.Etkinlik, Kapsam.Koruma })
         {
