@@ -1,4 +1,4 @@
-// net48 uyumu: kodun cagirdigi .NET 8 API'lerinden .NET Framework 4.8'de olmayanlar (../shared/DESIGN.md).
+// net48 uyumu: kodun cagirdigi .NET 8 API'lerinden .NET Framework 4.8'de olmayanlar.
 using System.Net.Mail;
 using System.Text;
 using Org.BouncyCastle.Crypto;
