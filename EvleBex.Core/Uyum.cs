@@ -12,19 +12,19 @@ namespace System.Security.Cryptography
     public sealed class AesGcm : IDisposable
     {
         private readonly byte[] _anahtar;
-        private readonly int _etiket;
+        private readonly int _etiketUzunluk;
 
         public AesGcm(byte[] key, int tagSizeInBytes)
         {
             _anahtar = (byte[])key.Clone();
-            _etiket = tagSizeInBytes;
+            _etiketUzunluk = tagSizeInBytes;
         }
 
         public void Encrypt(byte[] nonce, byte[] plaintext, byte[] ciphertext, byte[] tag, byte[]? associatedData = null)
         {
             var cikti = Calistir(true, nonce, plaintext, associatedData);
             Buffer.BlockCopy(cikti, 0, ciphertext, 0, plaintext.Length);
-            Buffer.BlockCopy(cikti, plaintext.Length, tag, 0, _etiket);
+            Buffer.BlockCopy(cikti, plaintext.Length, tag, 0, _etiketUzunluk);
         }
 
         public void Decrypt(byte[] nonce, byte[] ciphertext, byte[] tag, byte[] plaintext, byte[]? associatedData = null)
@@ -46,7 +46,7 @@ namespace System.Security.Cryptography
         private byte[] Calistir(bool sifrele, byte[] nonce, byte[] girdi, byte[]? ek)
         {
             var gcm = new GcmBlockCipher(new AesEngine());
-            gcm.Init(sifrele, new AeadParameters(new KeyParameter(_anahtar), _etiket * 8, nonce, ek));
+            gcm.Init(sifrele, new AeadParameters(new KeyParameter(_anahtar), _etiketUzunluk * 8, nonce, ek));
             var cikti = new byte[gcm.GetOutputSize(girdi.Length)];
             int n = gcm.ProcessBytes(girdi, 0, girdi.Length, cikti, 0);
             gcm.DoFinal(cikti, n);
