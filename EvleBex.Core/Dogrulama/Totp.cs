@@ -81,9 +81,9 @@ public static class Totp
         long simdi = (an ?? DateTimeOffset.UtcNow).ToUnixTimeSeconds() / Aralik;
         // With Pencere = 1 this tries three steps, previous, current and next. Nothing here
         // records which step was used, so a code stays valid for up to about 90 seconds.
-        for (long artinsal = -Pencere; artinsal <= Pencere; artinsal++)
+        for (long kayma = -Pencere; kayma <= Pencere; kayma++)
         {
-            string beklenen = Kod(gizliBase32, simdi + artinsal);
+            string beklenen = Kod(gizliBase32, simdi + kayma);
             // Every character is compared even after a mismatch, so the time taken does not show
             // how many leading digits were right.
             if (SabitZamanEsit(beklenen, sade)) return true;
