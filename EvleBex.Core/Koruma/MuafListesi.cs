@@ -41,9 +41,9 @@ public sealed class MuafListesi
         var s = girdi.Trim();
         if (s.Length == 0)
             return;
-        var AgOnek = s.IndexOf('/');
+        var bolu = s.IndexOf('/');
         // A value without "/" is a single address; one that does not parse is skipped silently.
-        if (AgOnek < 0)
+        if (bolu < 0)
         {
             if (IPAddress.TryParse(s, out _))
                 _tekil.Add(s);
@@ -51,8 +51,8 @@ public sealed class MuafListesi
         }
         // Only IPv4 ranges with a prefix from 0 to 32 are accepted; anything else is dropped
         // without an error.
-        if (IPAddress.TryParse(s[..AgOnek], out var ag) &&
-            int.TryParse(s[(AgOnek + 1)..], out var bit) && bit is >= 0 and <= 32 &&
+        if (IPAddress.TryParse(s[..bolu], out var ag) &&
+            int.TryParse(s[(bolu + 1)..], out var bit) && bit is >= 0 and <= 32 &&
             ag.AddressFamily == AddressFamily.InterNetwork)
         {
             _bloklar.Add((ag, bit));
