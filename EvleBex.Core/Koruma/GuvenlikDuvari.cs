@@ -55,11 +55,11 @@ public class GuvenlikDuvari(Action<string> gunluk)
         foreach (var satir in cikti.Split('\n'))
         {
             var s = satir.Trim();
-            var ks = s.IndexOf(':');
+            var ikiNokta = s.IndexOf(':');
             // Only "Key: value" lines whose text mentions IP are read, which picks up the RemoteIP
             // line of netsh output.
-            if (ks > 0 && s.Contains("IP", StringComparison.OrdinalIgnoreCase))
-                foreach (var parca in s[(ks + 1)..].Split(',').Select(p => p.Trim()))
+            if (ikiNokta > 0 && s.Contains("IP", StringComparison.OrdinalIgnoreCase))
+                foreach (var parca in s[(ikiNokta + 1)..].Split(',').Select(p => p.Trim()))
                 {
                     // netsh shows single hosts as "a.b.c.d/32"; the suffix is stripped so entries
                     // match the plain addresses that were written.
