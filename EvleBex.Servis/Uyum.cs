@@ -1,4 +1,4 @@
-// net48 uyumu: servisin cagirdigi .NET 8 API'lerinden .NET Framework 4.8'de olmayanlar (../shared/DESIGN.md).
+// net48 uyumu: servisin cagirdigi .NET 8 API'lerinden .NET Framework 4.8'de olmayanlar.
 namespace EvleBex.Servis;
 
 internal static class Uyum
