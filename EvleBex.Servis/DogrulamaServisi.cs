@@ -178,14 +178,14 @@ internal sealed class DogrulamaServisi : BackgroundService
                     if (kayitAcik) kayitci.Denetle(OturumServisi.Listele(), DateTimeOffset.Now);
                     // The session list is read again here rather than reusing the recorder's list;
                     // only user sessions whose user is not exempt get limits.
-                    var kullanimlar = OturumServisi.Listele()
+                    var oturumlar = OturumServisi.Listele()
                         .Where(o => o.KullaniciOturumu)
                         .Where(o => !Kurtarma.Muaf(o.Kullanici, ayar))
                         .ToList();
-                    foreach (var o in kullanimlar) sinir.Uygula(o.Kimlik, ayar.OturumCpuYuzde, ayar.OturumBellekMb);
+                    foreach (var o in oturumlar) sinir.Uygula(o.Kimlik, ayar.OturumCpuYuzde, ayar.OturumBellekMb);
                     // Limits for sessions no longer in the list are released, so a session that
                     // ends or becomes exempt does not keep its limit.
-                    sinir.Temizle(kullanimlar.Select(o => o.Kimlik));
+                    sinir.Temizle(oturumlar.Select(o => o.Kimlik));
                     // bakimTarihi starts at MinValue, so old data is pruned on the first pass and
                     // then at most once every 24 hours; activity keeps 180 days, session records
                     // keep the configured number of days.
