@@ -222,7 +222,7 @@ public sealed class KapiPenceresi : Form
         kutu.Controls.AddRange(new Control[] { _baslik, _aciklama, _kod, _mesaj, _dogrula, _yeniden, _sayac });
         Controls.Add(kutu);
 
-        var cikti = new Label
+        var altBilgi = new Label
         {
             Text = $"{_durum.Yayinci}  ·  {Environment.MachineName}  ·  {_durum.GoruntuAd}" +
                    (string.IsNullOrWhiteSpace(_durum.Uyari) ? "" : "  ·  " + _durum.Uyari),
@@ -232,8 +232,8 @@ public sealed class KapiPenceresi : Form
             AutoSize = false,
             TextAlign = ContentAlignment.MiddleCenter
         };
-        cikti.SetBounds(0, Height - 48, Width, 24);
-        Controls.Add(cikti);
+        altBilgi.SetBounds(0, Height - 48, Width, 24);
+        Controls.Add(altBilgi);
 
         ActiveControl = _kod;
     }
@@ -261,7 +261,7 @@ public sealed class KapiPenceresi : Form
         _sayac.Visible = false;
         Controls.Add(_sayac);
 
-        var cikti = new Label
+        var altBilgi = new Label
         {
             Text = $"{_durum.Yayinci}  ·  {Environment.MachineName}  ·  {_durum.GoruntuAd}" +
                    (string.IsNullOrWhiteSpace(_durum.Uyari) ? "" : "  ·  " + _durum.Uyari),
@@ -271,8 +271,8 @@ public sealed class KapiPenceresi : Form
             AutoSize = false,
             TextAlign = ContentAlignment.MiddleCenter
         };
-        cikti.SetBounds(0, Height - 48, Width, 24);
-        Controls.Add(cikti);
+        altBilgi.SetBounds(0, Height - 48, Width, 24);
+        Controls.Add(altBilgi);
     }
 
     private bool KodGonderilecek => _durum.Yontem is "sms" or "eposta";
