@@ -37,8 +37,8 @@ internal static class Kaldirma
         }
         else Yaz("Servis kurulu degil.");
 
-        int erken = SurecleriBitir(new[] { "EvleBex.Yonetim", "EvleBex.Kapi" });
-        if (erken > 0) Yaz($"{erken} calisan EvleBex penceresi kapatildi.");
+        int kapanan = SurecleriBitir(new[] { "EvleBex.Yonetim", "EvleBex.Kapi" });
+        if (kapanan > 0) Yaz($"{kapanan} calisan EvleBex penceresi kapatildi.");
 
         Adim("Oturum acilis gorevi");
         if (GorevVar())

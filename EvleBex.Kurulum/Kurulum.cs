@@ -44,8 +44,8 @@ internal static class Kurulum
         }
 
         // Calisan yonetim ve kapi pencereleri dosyalari kilitler; once kapatilir.
-        int erken = SurecleriBitir(new[] { "EvleBex.Yonetim", "EvleBex.Kapi" });
-        if (erken > 0) Yaz($"{erken} calisan EvleBex penceresi kapatildi.");
+        int kapanan = SurecleriBitir(new[] { "EvleBex.Yonetim", "EvleBex.Kapi" });
+        if (kapanan > 0) Yaz($"{kapanan} calisan EvleBex penceresi kapatildi.");
 
         Directory.CreateDirectory(s.Hedef);
         Exception? son = null;
