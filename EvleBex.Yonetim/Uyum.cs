@@ -1,4 +1,4 @@
-// net48 uyumu: kodun cagirdigi .NET 8 WinForms API'lerinden .NET Framework 4.8'de olmayanlar (../shared/DESIGN.md).
+// net48 uyumu: kodun cagirdigi .NET 8 WinForms API'lerinden .NET Framework 4.8'de olmayanlar.
 namespace System.Windows.Forms
 {
     /// <summary>.NET Framework'te DPI kipi app.config ile secilir; burada yalniz ad olarak var.</summary>
