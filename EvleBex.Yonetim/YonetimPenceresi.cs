@@ -10,6 +10,7 @@ using System.Windows.Forms;
 using EvleBex.Core;
 using EvleBex.Core.Ayar;
 using EvleBex.Core.Depo;
+using EvleBex.Core.Dogrulama;
 using EvleBex.Core.Guncelleme;
 using EvleBex.Core.Lisans;
 
@@ -397,7 +398,7 @@ public sealed class YonetimPenceresi : Form
         try
         {
             using var depo = KullaniciDeposu.Ac(_ayar);
-            var kodlar = depo.YedekKodYenile(ad, 10);
+            var kodlar = depo.YedekKodYenile(ad, YedekKodlar.VarsayilanAdet);
             // The new codes exist only in this message box. After it closes they cannot be shown
             // again.
             MessageBox.Show(this, ad + " için yeni yedek kodlar:\n\n" + string.Join("\n", kodlar) + "\n\nBu kodlar bir daha gösterilmez. Kullanıcıya verin.", "Yedek kodlar", MessageBoxButtons.OK, MessageBoxIcon.Information);
