@@ -733,7 +733,7 @@ public sealed class KorumaSekmesi : UserControl
         }
     }
 
-    private string? Sor(string baslik)
+    private string? Sor(string soru)
     {
         using var form = new Form
         {
@@ -745,7 +745,7 @@ public sealed class KorumaSekmesi : UserControl
             MaximizeBox = false
         };
 
-        var etiket = new Label { Text = baslik, AutoSize = true, Location = new Point(16, 16) };
+        var etiket = new Label { Text = soru, AutoSize = true, Location = new Point(16, 16) };
         var giris = new TextBox { Location = new Point(16, 42), Width = 320 };
         var tamam = new Button { Text = "Tamam", DialogResult = DialogResult.OK, Location = new Point(176, 78), Size = new Size(80, 26) };
         var iptal = new Button { Text = "Vazgeç", DialogResult = DialogResult.Cancel, Location = new Point(262, 78), Size = new Size(80, 26) };
