@@ -280,7 +280,7 @@ public sealed class EtkinlikSekmesi : UserControl
     }
 
     /// <summary>Boşta sayılma eşiği, dakika.</summary>
-    private static int OturumBekcisiEsigi() => 5;
+    private static int OturumBekcisiEsigi() => OturumBekcisi.CalismaEsigiDakika;
 
     /// <summary>Sunucudaki açık kullanıcı oturumları (aktif + kopuk), kullanıcı anahtarına göre.</summary>
     private static ILookup<string, OturumBilgisi> AcikOturumlar()
