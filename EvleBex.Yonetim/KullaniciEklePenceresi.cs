@@ -184,7 +184,7 @@ public sealed class KullaniciEklePenceresi : Form
             AutoSizeMode = AutoSizeMode.GrowAndShrink, WrapContents = false, Margin = new Padding(0, 14, 0, 0) };
         var l = new Label { Text = "Uygulamadaki 6 haneli ilk kod:", AutoSize = true,
             TextAlign = ContentAlignment.MiddleLeft, Margin = new Padding(0, 7, 10, 0) };
-        _ilkKod.Width = 110; _ilkKod.Font = new Font("Consolas", 12); _ilkKod.MaxLength = 6; _ilkKod.Enabled = false;
+        _ilkKod.Width = 110; _ilkKod.Font = new Font("Consolas", 12); _ilkKod.MaxLength = Totp.Hane; _ilkKod.Enabled = false;
         _ilkKod.Margin = new Padding(0, 2, 14, 0);
         _tamamla.Text = "Kurulumu tamamla"; _tamamla.Size = new Size(150, 30); _tamamla.FlatStyle = FlatStyle.Flat;
         _tamamla.Enabled = false; _tamamla.Margin = new Padding(0, 0, 10, 0);
@@ -222,7 +222,7 @@ public sealed class KullaniciEklePenceresi : Form
                 var yontem = _sms.Checked ? Yontem.Sms : Yontem.Eposta;
                 d.KodKaydiAc(kullanici, yontem, hedef);
                 // Ten backup codes, saved under the same key form the store uses for the account.
-                var kodlar = depo.YedekKodYenile(KullaniciDeposu.Anahtarla(kullanici), 10);
+                var kodlar = depo.YedekKodYenile(KullaniciDeposu.Anahtarla(kullanici), YedekKodlar.VarsayilanAdet);
                 _yedekKodlar.Text = string.Join(Environment.NewLine, kodlar);
                 // On this path the key box shows the phone number or address, because there is no
                 // secret to type by hand.
