@@ -63,15 +63,15 @@ public sealed class KullaniciEklePenceresi : Form
 
         // Six rows: header, hint, method, QR with side panel, first-code row, status. Only row 3
         // is Percent, so it takes all the leftover height.
-        var k = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 2, RowCount = 6, Padding = new Padding(16) };
-        k.ColumnStyles.Add(new ColumnStyle(SizeType.AutoSize));
-        k.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100));
+        var duzen = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 2, RowCount = 6, Padding = new Padding(16) };
+        duzen.ColumnStyles.Add(new ColumnStyle(SizeType.AutoSize));
+        duzen.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100));
         foreach (var t in new[] { SizeType.AutoSize, SizeType.AutoSize, SizeType.AutoSize, SizeType.Percent, SizeType.AutoSize, SizeType.AutoSize })
-            k.RowStyles.Add(new RowStyle(t, t == SizeType.Percent ? 100 : 0));
+            duzen.RowStyles.Add(new RowStyle(t, t == SizeType.Percent ? 100 : 0));
 
         // UstSatir fills the account list, so it must run before the hint label below reads the
         // item count.
-        k.Controls.Add(UstSatir(), 0, 0); k.SetColumnSpan(k.GetControlFromPosition(0, 0), 2);
+        duzen.Controls.Add(UstSatir(), 0, 0); duzen.SetColumnSpan(duzen.GetControlFromPosition(0, 0), 2);
         // The text is fixed once, when the window is built. It picks between the list message and
         // the "type it by hand" message from the count loaded just above.
         var anlat = new Label
@@ -83,28 +83,28 @@ public sealed class KullaniciEklePenceresi : Form
                   "Alan adı öneki gerekmez: FIRMA\\ahmet ile ahmet aynı hesaptır.",
             ForeColor = Color.Gray, AutoSize = true, MaximumSize = new Size(650, 0), Margin = new Padding(0, 6, 0, 12)
         };
-        k.Controls.Add(anlat, 0, 1); k.SetColumnSpan(anlat, 2);
+        duzen.Controls.Add(anlat, 0, 1); duzen.SetColumnSpan(anlat, 2);
 
         var yontemSatiri = YontemSatiri();
-        k.Controls.Add(yontemSatiri, 0, 2); k.SetColumnSpan(yontemSatiri, 2);
+        duzen.Controls.Add(yontemSatiri, 0, 2); duzen.SetColumnSpan(yontemSatiri, 2);
 
         _qr.Size = new Size(260, 260);
         _qr.SizeMode = PictureBoxSizeMode.StretchImage;
         _qr.BorderStyle = BorderStyle.FixedSingle;
         _qr.Margin = new Padding(0, 0, 16, 0);
-        k.Controls.Add(_qr, 0, 3);
+        duzen.Controls.Add(_qr, 0, 3);
 
-        k.Controls.Add(SagPanel(), 1, 3);
+        duzen.Controls.Add(SagPanel(), 1, 3);
 
         var alt = AltSatir();
-        k.Controls.Add(alt, 0, 4); k.SetColumnSpan(k.GetControlFromPosition(0, 4), 2);
+        duzen.Controls.Add(alt, 0, 4); duzen.SetColumnSpan(duzen.GetControlFromPosition(0, 4), 2);
 
         _durum.AutoSize = true; _durum.MaximumSize = new Size(650, 0); _durum.ForeColor = Color.DimGray;
         _durum.Margin = new Padding(0, 10, 0, 0);
         _durum.Text = "Kullanıcıyı seçip 'Kayıt aç ve QR göster'e basın.";
-        k.Controls.Add(_durum, 0, 5); k.SetColumnSpan(_durum, 2);
+        duzen.Controls.Add(_durum, 0, 5); duzen.SetColumnSpan(_durum, 2);
 
-        Controls.Add(k);
+        Controls.Add(duzen);
         // Enter starts enrollment at first. KayitAc moves it to the finish button once a QR is
         // shown.
         AcceptButton = _olustur;
@@ -208,7 +208,7 @@ public sealed class KullaniciEklePenceresi : Form
         try
         {
             using var depo = KullaniciDeposu.Ac(_ayar);
-            var d = new Dogrulayici(_ayar, depo);
+            var dogrulayici = new Dogrulayici(_ayar, depo);
             // Code path: no QR and no confirmation step. _ilkKod and _tamamla stay disabled and
             // _bilgi stays null.
             if (_uygulama.Checked is false)
@@ -220,7 +220,7 @@ public sealed class KullaniciEklePenceresi : Form
                     return;
                 }
                 var yontem = _sms.Checked ? Yontem.Sms : Yontem.Eposta;
-                d.KodKaydiAc(kullanici, yontem, hedef);
+                dogrulayici.KodKaydiAc(kullanici, yontem, hedef);
                 // Ten backup codes, saved under the same key form the store uses for the account.
                 var kodlar = depo.YedekKodYenile(KullaniciDeposu.Anahtarla(kullanici), YedekKodlar.VarsayilanAdet);
                 _yedekKodlar.Text = string.Join(Environment.NewLine, kodlar);
@@ -238,7 +238,7 @@ public sealed class KullaniciEklePenceresi : Form
             }
             // The code is only confirmed later in Tamamla. If the window closes first, the record
             // is left as TotpKaydiAc created it.
-            _bilgi = d.TotpKaydiAc(kullanici);
+            _bilgi = dogrulayici.TotpKaydiAc(kullanici);
             // The previous bitmap is released before it is replaced, so repeated calls do not leak
             // GDI handles.
             _qr.Image?.Dispose();
