@@ -68,7 +68,7 @@ public sealed class AyarSekmesi : UserControl
     /// All numeric boxes share one width; the bounds here are the ones Yukle clamps stored values
     /// into.
     /// </summary>
-    private static NumericUpDown Sayi(int en, int cok) => new() { Minimum = en, Maximum = cok, Width = 90 };
+    private static NumericUpDown Sayi(int enAz, int enCok) => new() { Minimum = enAz, Maximum = enCok, Width = 90 };
 
     /// <summary>
     /// İşlemci yüzdesinin bu sunucuda kaç çekirdeğe denk geldiğini gösterir.
